@@ -1,0 +1,26 @@
+using GalviVik.Network;
+
+namespace GalviVik.Commands
+{
+    internal static class TradeCommand
+    {
+        internal static void Register()
+        {
+            new Terminal.ConsoleCommand("trade",
+                "/trade [nome] - troca com um jogador (sem nome: o mais próximo) | trade with a player (no name: nearest)",
+                args =>
+                {
+                    // With no name argument an empty query is sent, which the command help
+                    // describes as picking the nearest player.
+                    TradeRpc.SendRequestTrade(args.Length >= 2 ? args[1] : "");
+                });
+
+            new Terminal.ConsoleCommand("tradeclaim",
+                "Recebe itens de troca guardados | claim trade items kept for you",
+                args =>
+                {
+                    TradeClient.Claim();
+                });
+        }
+    }
+}
