@@ -56,7 +56,7 @@ namespace GalviVik
         {
             CancelInvoke(nameof(TradeManagerTick));
             // Removes only patches made under this plugin's GUID.
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(PluginGUID);
         }
     }
 }

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace GalviVik.Tests
+{
+    /// <summary>One stubs/GameHost process, as a player starts it: lines in, output lines read back.</summary>
+    internal sealed class GameHostProcess : IDisposable
+    {
+        private readonly Process _process;
+        private readonly List<string> _lines = new List<string>();
+        private int _read;
+
+        internal GameHostProcess(string data, params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameHost.dll"));
+            foreach (string arg in args.Concat(new[] { "--data", data }))
+                start.ArgumentList.Add(arg);
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+            _process.BeginOutputReadLine();
+        }
+
+        internal static string NewDataFolder() => Directory.CreateTempSubdirectory("galvivik").FullName;
+
+        internal static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        internal void Send(string line) => _process.StandardInput.WriteLine(line);
+
+        /// <summary>Waits for the next output line, after those already read, that contains the text.</summary>
+        internal string WaitFor(string text, int seconds = 20)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                lock (_lines)
+                {
+                    for (; _read < _lines.Count; _read++)
+                        if (_lines[_read].Contains(text))
+                            return _lines[_read++];
+                }
+                Thread.Sleep(20);
+            }
+            lock (_lines)
+                Assert.Fail($"No \"{text}\" in:\n{string.Join("\n", _lines)}");
+            return null;
+        }
+
+        /// <summary>The screen's lines, from a `screen` action.</summary>
+        internal string Screen()
+        {
+            int start;
+            lock (_lines)
+                start = _lines.Count;
+            Send("screen");
+            WaitFor("[screen] end");
+            lock (_lines)
+                return string.Join("\n", _lines.Skip(start).Where(l => l.StartsWith("[screen]")));
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                Send("quit");
+                if (!_process.WaitForExit(10000))
+                    _process.Kill();
+            }
+            _process.Dispose();
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using GalviVik.Localization;
+using HarmonyLib;
+using Xunit;
+
+namespace GalviVik.Tests
+{
+    public class LoadTests
+    {
+        [Fact]
+        public void ModLoadsAnswersAloneAndUnloadsAtQuit()
+        {
+            using GameHostProcess alice = new GameHostProcess(GameHostProcess.NewDataFolder(),
+                "--world", "Midgard", "--name", "Alice", "--item", "Wood:20", "--port", GameHostProcess.FreePort().ToString());
+            alice.WaitFor("GalviVik 0.1.0 carregado.");
+            alice.WaitFor("[message] You have no pending trade items.");
+            alice.Send("/trade");
+            alice.WaitFor("[message] No other players online.");
+            alice.Send("/trade Bob");
+            alice.WaitFor("[message] No player found matching \"Bob\".");
+            alice.Send("/tradeclaim");
+            alice.WaitFor("[message] You have no pending trade items.");
+            alice.Send("quit");
+            alice.WaitFor("[host] quit: 0 timer(s) and 0 patched method(s) left");
+        }
+
+        [Fact]
+        public void TextsComeInThePlayersLanguage()
+        {
+            using GameHostProcess alice = new GameHostProcess(GameHostProcess.NewDataFolder(),
+                "--world", "Midgard", "--name", "Alice", "--language", "Portuguese_Brazilian", "--port", GameHostProcess.FreePort().ToString());
+            alice.WaitFor("[host] Alice spawned");
+            alice.Send("/tradeclaim");
+            alice.WaitFor("[message] Nenhum item de troca pendente pra você.");
+        }
+    }
+
+    /// <summary>Rules run in this process, with the mod's patches applied to the stand-in.</summary>
+    [Collection("in-process")]
+    public class TradeTextTests
+    {
+        static TradeTextTests() => new Harmony("tests").PatchAll(typeof(TradeText).Assembly);
+
+        [Theory]
+        [InlineData("Portuguese_European", "Carol está longe demais (100 m, máximo 15 m).")]
+        [InlineData("Portuguese_Brazilian", "Carol está longe demais (100 m, máximo 15 m).")]
+        [InlineData("German", "Carol is too far away (100 m, max 15 m).")]
+        public void LanguageChoiceAndPlaceholders(string language, string expected)
+        {
+            global::Localization.instance.SetupLanguage(language);
+            Assert.Equal(expected, TradeText.Get("mt_too_far", "Carol", "100", "15"));
+        }
+    }
+}
