@@ -33,6 +33,27 @@ namespace GalviVik.Tests
             _process.BeginOutputReadLine();
         }
 
+        /// <summary>Hosts the world Midgard with a local player (--dedicated in extra: none), once it listens.</summary>
+        internal static GameHostProcess Host(int port, string name, params string[] extra) => HostIn(NewDataFolder(), port, name, extra);
+
+        internal static GameHostProcess HostIn(string data, int port, string name, params string[] extra)
+        {
+            GameHostProcess host = new GameHostProcess(data, new[] { "--world", "Midgard", "--port", port.ToString(), "--name", name }.Concat(extra).ToArray());
+            host.WaitFor("[host] World Midgard hosted on");
+            return host;
+        }
+
+        /// <summary>Joins the server on the port as a player standing at x,z, and waits for the spawn.</summary>
+        internal static GameHostProcess Join(int port, string name, string pos, params string[] extra) => JoinIn(NewDataFolder(), port, name, pos, extra);
+
+        internal static GameHostProcess JoinIn(string data, int port, string name, string pos, params string[] extra)
+        {
+            GameHostProcess player = new GameHostProcess(data,
+                new[] { "--join", "127.0.0.1:" + port, "--name", name, "--pos", pos }.Concat(extra).ToArray());
+            player.WaitFor($"[host] {name} spawned");
+            return player;
+        }
+
         internal static string NewDataFolder() => Directory.CreateTempSubdirectory("galvivik").FullName;
 
         internal static int FreePort()
@@ -65,6 +86,12 @@ namespace GalviVik.Tests
             return null;
         }
 
+        internal bool Printed(string text)
+        {
+            lock (_lines)
+                return _lines.Any(l => l.Contains(text));
+        }
+
         /// <summary>The screen's lines, from a `screen` action.</summary>
         internal string Screen()
         {
@@ -75,6 +102,20 @@ namespace GalviVik.Tests
             WaitFor("[screen] end");
             lock (_lines)
                 return string.Join("\n", _lines.Skip(start).Where(l => l.StartsWith("[screen]")));
+        }
+
+        /// <summary>Looks at the screen until it shows the text; returns that screen.</summary>
+        internal string ScreenShows(string text, int seconds = 10)
+        {
+            string screen = "";
+            for (Stopwatch clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < seconds; Thread.Sleep(100))
+            {
+                screen = Screen();
+                if (screen.Contains(text))
+                    return screen;
+            }
+            Assert.Fail($"The screen never showed \"{text}\":\n{screen}");
+            return null;
         }
 
         public void Dispose()

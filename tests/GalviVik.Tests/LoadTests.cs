@@ -9,9 +9,8 @@ namespace GalviVik.Tests
         [Fact]
         public void ModLoadsAnswersAloneAndUnloadsAtQuit()
         {
-            using GameHostProcess alice = new GameHostProcess(GameHostProcess.NewDataFolder(),
-                "--world", "Midgard", "--name", "Alice", "--item", "Wood:20", "--port", GameHostProcess.FreePort().ToString());
-            alice.WaitFor("GalviVik 0.1.0 carregado.");
+            using GameHostProcess alice = GameHostProcess.Host(GameHostProcess.FreePort(), "Alice", "--item", "Wood:20");
+            Assert.True(alice.Printed("GalviVik 0.1.0 carregado."));
             alice.WaitFor("[message] You have no pending trade items.");
             alice.Send("/trade");
             alice.WaitFor("[message] No other players online.");
@@ -26,8 +25,7 @@ namespace GalviVik.Tests
         [Fact]
         public void TextsComeInThePlayersLanguage()
         {
-            using GameHostProcess alice = new GameHostProcess(GameHostProcess.NewDataFolder(),
-                "--world", "Midgard", "--name", "Alice", "--language", "Portuguese_Brazilian", "--port", GameHostProcess.FreePort().ToString());
+            using GameHostProcess alice = GameHostProcess.Host(GameHostProcess.FreePort(), "Alice", "--language", "Portuguese_Brazilian");
             alice.WaitFor("[host] Alice spawned");
             alice.Send("/tradeclaim");
             alice.WaitFor("[message] Nenhum item de troca pendente pra você.");
