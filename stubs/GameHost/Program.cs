@@ -13,13 +13,37 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-internal static class Program
+public static class Program
 {
     private static readonly Dictionary<string, string> Options = new Dictionary<string, string>();
     private static readonly List<ItemDrop.ItemData> Items = new List<ItemDrop.ItemData>();
     private static ZNet _net;
 
     private static int Main(string[] args)
+    {
+        Start(args);
+        BlockingCollection<string> lines = new BlockingCollection<string>();
+        new Thread(() =>
+        {
+            string line;
+            while ((line = Console.In.ReadLine()) != null)
+                lines.Add(line);
+            lines.Add("quit");
+        }) { IsBackground = true }.Start();
+
+        // One line a frame, so each action sees the frame that the one before it left.
+        while (true)
+        {
+            lines.TryTake(out string line);
+            int? exitCode = Frame(line);
+            if (exitCode != null)
+                return exitCode.Value;
+            Thread.Sleep(20);
+        }
+    }
+
+    /// <summary>Loads the plug-ins, then hosts or joins the world as the options say.</summary>
+    public static void Start(string[] args)
     {
         for (int i = 0; i < args.Length; i++)
         {
@@ -69,36 +93,28 @@ internal static class Program
             _net.Connect(address[0], int.Parse(address[1]));
         }
 
-        BlockingCollection<string> lines = new BlockingCollection<string>();
-        new Thread(() =>
-        {
-            string line;
-            while ((line = Console.In.ReadLine()) != null)
-                lines.Add(line);
-            lines.Add("quit");
-        }) { IsBackground = true }.Start();
+    }
 
-        while (true)
+    /// <summary>One frame: the network, one action, the behaviours. Returns the exit code once the program ends.</summary>
+    public static int? Frame(string line)
+    {
+        _net.Update();
+        if (ZNet.GetConnectionStatus() >= ZNet.ConnectionStatus.ErrorVersion)
         {
-            _net.Update();
-            if (ZNet.GetConnectionStatus() >= ZNet.ConnectionStatus.ErrorVersion)
-            {
-                Console.WriteLine($"[host] Connection failed: {ZNet.GetConnectionStatus()}");
-                Leave();
-                return 1;
-            }
-            // One line a frame, so each action sees the frame that the one before it left.
-            if (lines.TryTake(out string line) && line.Trim() == "quit")
-            {
-                Game.instance.SavePlayerProfile(true, true);
-                Leave();
-                return 0;
-            }
-            if (line != null)
-                Act(line.Trim());
-            MonoBehaviour.RunFrame();
-            Thread.Sleep(20);
+            Console.WriteLine($"[host] Connection failed: {ZNet.GetConnectionStatus()}");
+            Leave();
+            return 1;
         }
+        if (line?.Trim() == "quit")
+        {
+            Game.instance.SavePlayerProfile(true, true);
+            Leave();
+            return 0;
+        }
+        if (line != null)
+            Act(line.Trim());
+        MonoBehaviour.RunFrame();
+        return null;
     }
 
     private static string Option(string key, string fallback) => Options.TryGetValue(key, out string value) ? value : fallback;

@@ -1,5 +1,4 @@
 using GalviVik.Localization;
-using HarmonyLib;
 using Xunit;
 
 namespace GalviVik.Tests
@@ -32,11 +31,10 @@ namespace GalviVik.Tests
         }
     }
 
-    /// <summary>Rules run in this process, with the mod's patches applied to the stand-in.</summary>
     [Collection("in-process")]
     public class TradeTextTests
     {
-        static TradeTextTests() => new Harmony("tests").PatchAll(typeof(TradeText).Assembly);
+        public TradeTextTests(InProcessHost alice) => alice.Run(() => 0);
 
         [Theory]
         [InlineData("Portuguese_European", "Carol está longe demais (100 m, máximo 15 m).")]
@@ -46,6 +44,7 @@ namespace GalviVik.Tests
         {
             global::Localization.instance.SetupLanguage(language);
             Assert.Equal(expected, TradeText.Get("mt_too_far", "Carol", "100", "15"));
+            global::Localization.instance.SetupLanguage("English");
         }
     }
 }
