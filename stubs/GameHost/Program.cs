@@ -102,6 +102,7 @@ public static class Program
         if (ZNet.GetConnectionStatus() >= ZNet.ConnectionStatus.ErrorVersion)
         {
             Console.WriteLine($"[host] Connection failed: {ZNet.GetConnectionStatus()}");
+            Game.instance.SavePlayerProfile(true, true);
             Leave();
             return 1;
         }

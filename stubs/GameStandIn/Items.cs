@@ -64,7 +64,7 @@ public class Inventory
     public void RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
     /// <summary>
-    /// Fills stacks of the same item up to its max stack, then an empty slot. On a partial add the
+    /// Fills stacks of the same item up to its max stack, then empty slots. On a partial add the
     /// rest stays in the item's m_stack and the result is false.
     /// </summary>
     public bool AddItem(ItemDrop.ItemData item)
@@ -83,9 +83,13 @@ public class Inventory
             {
                 if (GetItemAt(x, y) != null)
                     continue;
-                item.m_gridPos = new Vector2i(x, y);
-                m_inventory.Add(item);
-                return true;
+                ItemDrop.ItemData placed = item.m_stack > item.m_shared.m_maxStackSize ? item.Clone() : item;
+                placed.m_stack = Math.Min(item.m_stack, item.m_shared.m_maxStackSize);
+                placed.m_gridPos = new Vector2i(x, y);
+                m_inventory.Add(placed);
+                if (placed == item)
+                    return true;
+                item.m_stack -= placed.m_stack;
             }
         }
         return false;

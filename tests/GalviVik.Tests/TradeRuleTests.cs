@@ -56,5 +56,22 @@ namespace GalviVik.Tests
             bob.WaitFor("[message] You both confirmed - the exchange is underway and can no longer be cancelled.");
             _alice.WaitFor("Bob deu []");
         }
+
+        [Fact]
+        public void DepositThatDoesNotCompleteInTimeCancelsTheTrade()
+        {
+            using GameHostProcess bob = Join(_alice.Port, "Bob", "5,0", "--item", "Stone:10");
+            TradeWindowTests.OpenTrade(_alice, bob);
+            _alice.Send("click 1 0 0");
+            _alice.Send("click 2 0 0");
+            bob.ScreenShows("Wood x20");
+            _alice.Run(() => { TradeSession session = Session(); session.State = TradeState.Depositing; return session.DepositDeadline = 0; });
+            const string timeout = "[message] The exchange didn't complete in time - trade cancelled, everyone gets their items back.";
+            _alice.WaitFor(timeout);
+            bob.WaitFor(timeout);
+            _alice.Send("tab");
+            Assert.Contains("\"Inventory\": 0,0 Wood x20; 1,0 Coins x30; 2,0 Key x1\n", _alice.Screen());
+            _alice.Send("tab");
+        }
     }
 }
