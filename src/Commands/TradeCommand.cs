@@ -1,4 +1,6 @@
+using GalviVik.Localization;
 using GalviVik.Network;
+using GalviVik.UI;
 
 namespace GalviVik.Commands
 {
@@ -20,6 +22,20 @@ namespace GalviVik.Commands
                 args =>
                 {
                     TradeClient.Claim();
+                });
+
+            new Terminal.ConsoleCommand("tradebot",
+                "/tradebot - janela de troca sem parceiro (teste solo) | trade window without a partner (solo test)",
+                args =>
+                {
+                    // Only the player hosting the world has a server with a local player.
+                    if (ZNet.instance == null || !ZNet.instance.IsServer() || Player.m_localPlayer == null)
+                    {
+                        TradeClient.ShowMessage(TradeText.Get("mt_bot_host_only"));
+                        return;
+                    }
+
+                    TradeWindow.ToggleDebug();
                 });
         }
     }

@@ -110,5 +110,32 @@ namespace GalviVik.Tests
             alice.Send("tab");
             Assert.Contains("[screen] grid 1 \"Inventory\": 0,0 Wood x20; 1,0 Coins x30; 2,0 Key x1\n", alice.Screen());
         }
+
+        [Fact]
+        public void TradeBotTriesTheWindowAloneForTheHostOnly()
+        {
+            int port = FreePort();
+            using GameHostProcess alice = Host(port, "Alice", AliceItems);
+            using GameHostProcess bob = Join(port, "Bob", "5,0");
+            alice.Send("/tradebot");
+            Assert.Contains("[screen] grid 2 \"Your offer (debug preview)\": \n[screen] grid 3 \"Other player's offer\": \n"
+                + "[screen] button \"Confirm (lock)\" enabled\n[screen] button \"Close\" enabled", alice.Screen());
+            alice.Send("click 1 0 0");
+            alice.Send("click 2 0 0");
+            alice.Send("press Confirm (lock)");
+            alice.Send("click 2 0 0");
+            Assert.Contains("\"Your offer (debug preview)\": 0,0 Wood x20\n[screen] grid 3 \"Other player's offer\": \n[screen] button \"Unlock\"", alice.Screen());
+            alice.Send("press Close");
+            Assert.Equal("[screen] end", alice.Screen());
+            alice.Send("tab");
+            Assert.Contains("\"Inventory\": 0,0 Wood x20;", alice.Screen());
+            alice.Send("tab");
+
+            bob.Send("/tradebot");
+            bob.WaitFor("[message] /tradebot only works for the player hosting the world (solo test).");
+            OpenTrade(alice, bob);
+            alice.Send("/tradebot");
+            alice.WaitFor("[message] You are in a real trade right now.");
+        }
     }
 }
