@@ -92,7 +92,6 @@ public static class Program
             _net = new ZNet(false, name, Option("account", name), position) { m_onServerReady = spawn };
             _net.Connect(address[0], int.Parse(address[1]));
         }
-
     }
 
     /// <summary>One frame: the network, one action, the behaviours. Returns the exit code once the program ends.</summary>

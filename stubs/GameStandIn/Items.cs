@@ -44,18 +44,15 @@ public class ItemDrop
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width, m_height;
 
+    /// <summary>The name and background only show in the game's panels, which are not drawn here.</summary>
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);

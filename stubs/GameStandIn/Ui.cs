@@ -25,12 +25,11 @@ public class Terminal
 
     public class ConsoleCommand
     {
-        public readonly string Help;
         public readonly ConsoleEvent Action;
 
+        /// <summary>Registers the chat command; the console shows no help.</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Help = description;
             Action = action;
             commands[command] = this;
         }

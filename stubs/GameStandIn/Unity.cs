@@ -42,14 +42,10 @@ namespace UnityEngine
         /// <summary>A deep copy of the object (or of the component's object), its children and their components.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
-            if (original is Component component)
-            {
-                GameObject copy = component.gameObject.Copy(parent);
-                return (T)(Object)copy.m_components[component.gameObject.m_components.IndexOf(component)];
-            }
-            GameObject clone = ((GameObject)(Object)original).Copy(parent);
+            GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
+            GameObject clone = source.Copy(parent);
             clone.name += "(Clone)";
-            return (T)(Object)clone;
+            return original is Component component ? (T)(Object)clone.m_components[source.m_components.IndexOf(component)] : (T)(Object)clone;
         }
 
         public static GameObject Instantiate(GameObject original, Transform parent) => Instantiate(original, parent, false);
@@ -69,7 +65,6 @@ namespace UnityEngine
         private bool m_active = true;
         public Transform transform { get; private set; }
         public bool activeSelf => m_active;
-        public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name, params Type[] components)
         {
