@@ -241,7 +241,6 @@ public class ZNet
 
     private static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
     private static readonly long m_uid = BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue;
-    private static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
     internal static readonly ConcurrentQueue<(ZNetPeer peer, byte[] data)> Incoming = new ConcurrentQueue<(ZNetPeer, byte[])>();
     private static readonly ConcurrentQueue<TcpClient> Accepted = new ConcurrentQueue<TcpClient>();
 
@@ -265,7 +264,7 @@ public class ZNet
 
     public bool IsServer() => m_isServer;
     public static long GetUID() => m_uid;
-    public double GetTimeSeconds() => Clock.Elapsed.TotalSeconds;
+    public double GetTimeSeconds() => MonoBehaviour.Now;
     public List<ZNetPeer> GetConnectedPeers() => m_peers.ToList();
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid && uid != 0);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();

@@ -115,7 +115,7 @@ namespace GalviVik.Tests
         [Fact]
         public void DepositedEscrowIsSettledByTheServersAnswer()
         {
-            (int returned, int kept) = _alice.Run(() =>
+            (int returned, int kept, bool escrowLeft) = _alice.Run(() =>
             {
                 WriteEscrow(1, "unknown-session", "Ruby", 4);
                 TradeClient.Claim();
@@ -124,11 +124,11 @@ namespace GalviVik.Tests
                 DepositStore.Acknowledge(id, null, false);
                 WriteEscrow(1, "received-session", "Ruby", 4);
                 TradeClient.Claim();
-                return (rubies, TakeAll("Ruby"));
+                return (rubies, TakeAll("Ruby"), Player.m_localPlayer.m_customData.ContainsKey("galvivik_escrow"));
             });
             Assert.Equal((4, 0), (returned, kept));
             _alice.WaitFor("[message] 4 item(s) from an interrupted trade were returned to your inventory.");
-            Assert.False(Player.m_localPlayer.m_customData.ContainsKey("galvivik_escrow"));
+            Assert.False(escrowLeft);
         }
 
         [Fact]

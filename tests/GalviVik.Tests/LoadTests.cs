@@ -34,7 +34,9 @@ namespace GalviVik.Tests
     [Collection("in-process")]
     public class TradeTextTests
     {
-        public TradeTextTests(InProcessHost alice) => alice.Run(() => 0);
+        private readonly InProcessHost _alice;
+
+        public TradeTextTests(InProcessHost alice) => _alice = alice;
 
         [Theory]
         [InlineData("Portuguese_European", "Carol está longe demais (100 m, máximo 15 m).")]
@@ -42,9 +44,14 @@ namespace GalviVik.Tests
         [InlineData("German", "Carol is too far away (100 m, max 15 m).")]
         public void LanguageChoiceAndPlaceholders(string language, string expected)
         {
-            global::Localization.instance.SetupLanguage(language);
-            Assert.Equal(expected, TradeText.Get("mt_too_far", "Carol", "100", "15"));
-            global::Localization.instance.SetupLanguage("English");
+            string text = _alice.Run(() =>
+            {
+                global::Localization.instance.SetupLanguage(language);
+                string words = TradeText.Get("mt_too_far", "Carol", "100", "15");
+                global::Localization.instance.SetupLanguage("English");
+                return words;
+            });
+            Assert.Equal(expected, text);
         }
     }
 }
