@@ -51,6 +51,7 @@ namespace GalviVik.Localization
             ["mt_disconnected"] = ("$1 desconectou - troca cancelada.", "$1 disconnected - trade cancelled."),
             ["mt_walked_away"] = ("$1 e $2 se afastaram demais - troca cancelada.", "$1 and $2 moved too far apart - trade cancelled."),
             ["mt_deposit_timeout"] = ("A entrega não completou a tempo - troca cancelada, cada um recebe seus itens de volta.", "The exchange didn't complete in time - trade cancelled, everyone gets their items back."),
+            ["mt_deposit_mismatch"] = ("O que $1 entregou não é a oferta confirmada - troca cancelada, cada um recebe seus itens de volta.", "What $1 handed over isn't the confirmed offer - trade cancelled, everyone gets their items back."),
             ["mt_quest_item"] = ("Item de missão não pode ser trocado.", "Quest items can't be traded."),
             ["mt_finish_current"] = ("Termine a troca atual primeiro.", "Finish your current trade first."),
 

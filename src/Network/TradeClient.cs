@@ -106,6 +106,15 @@ namespace GalviVik.Network
                 return;
             }
 
+            // Items kept from an earlier trade go back first. While some are still kept, the new
+            // offer's escrow would overwrite them, so this trade is cancelled.
+            RecoverEscrow();
+            if (ReadEscrow(out _, out _, out _))
+            {
+                TradeRpc.SendCancel(sessionId);
+                return;
+            }
+
             ActiveSessionId = sessionId;
             _otherName = otherName;
             _otherVersionSeen = 0;
@@ -113,7 +122,9 @@ namespace GalviVik.Network
             _depositing = false;
             _cancelRequested = false;
             TradeWindow.OpenSession(otherName);
-            ShowMessage(TradeText.Get("mt_trade_opened", otherName));
+            // Not when the window cancelled the trade for debug items it could not return.
+            if (InSession && !_cancelRequested)
+                ShowMessage(TradeText.Get("mt_trade_opened", otherName));
         }
 
         internal static void OnMyOfferChanged()
@@ -359,6 +370,9 @@ namespace GalviVik.Network
             if (InSession)
             {
                 TradeRpc.SendCancel(ActiveSessionId);
+                // The offer's items are also in the escrow that RecoverEscrow gives back below, so
+                // the offer is emptied rather than kept for the next window to return a second time.
+                TradeWindow.MyOffer?.RemoveAll();
             }
 
             ActiveSessionId = null;

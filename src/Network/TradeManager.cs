@@ -74,6 +74,10 @@ namespace GalviVik.Network
                     return;
                 }
 
+                // A full name is never ambiguous, even when it is also part of a longer one.
+                List<TradePlayer> exact = matches.Where(c => string.Equals(c.Name, nameQuery, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (exact.Count == 1) matches = exact;
+
                 if (matches.Count > 1)
                 {
                     // Refuse instead of guessing wrong — ambiguity here sends the invite/items to the wrong person.
@@ -132,10 +136,12 @@ namespace GalviVik.Network
         {
             if (!IsServer) return;
 
+            // The responder's client shows only the newest invite, so that is the one answered.
             PendingInvite invite = null;
             foreach (KeyValuePair<long, PendingInvite> kv in InvitesByRequester)
             {
-                if (kv.Value.TargetPeer == responderPeer) { invite = kv.Value; break; }
+                if (kv.Value.TargetPeer == responderPeer && (invite == null || kv.Value.ExpiresAt >= invite.ExpiresAt))
+                    invite = kv.Value;
             }
             if (invite == null)
             {
@@ -188,6 +194,7 @@ namespace GalviVik.Network
             if (!TryGetSession(sender, sessionId, out s) || s.State != TradeState.Negotiating) return;
 
             s.BumpVersion(sender);
+            s.SetOffer(sender, offer.GetArray());
             s.ResetConfirmations();
             TradeRpc.SendOfferMirror(s.OtherPeer(sender), sessionId, s.VersionOf(sender), offer);
             BroadcastConfirmState(s);
@@ -273,6 +280,16 @@ namespace GalviVik.Network
             }
 
             s.SetDepositEntry(sender, entryId);
+
+            // Only the offer the other side saw and confirmed is exchanged; anything else cancels
+            // the trade and both deposits go back.
+            byte[] offered = s.OfferOf(sender);
+            if (offered == null ? Describe(items.GetArray()) != "" : !offered.SequenceEqual(items.GetArray()))
+            {
+                CancelSession(s, "mt_deposit_mismatch", s.NameOf(sender));
+                return;
+            }
+
             if (!s.BothDeposited) return;                   // other side still depositing
 
             DepositStore.Swap(s.DepositEntryA, s.KeyA, s.DepositEntryB, s.KeyB);

@@ -26,6 +26,11 @@ namespace GalviVik.Network
         /// confirming.
         /// </summary>
         public int VersionA, VersionB;
+        /// <summary>
+        /// Last offer each side sent while negotiating, the one the other side saw and confirmed;
+        /// null while a side has offered nothing.
+        /// </summary>
+        public byte[] OfferA, OfferB;
         /// <summary>ID da entrada em PendingDeposits de cada lado, pra poder ser removida se a troca cancelar na hora da entrega.</summary>
         public string DepositEntryA, DepositEntryB;
         /// <summary>Quando o depósito começou, pra expirar se um dos lados nunca confirmar o recebimento.</summary>
@@ -71,6 +76,14 @@ namespace GalviVik.Network
         }
 
         public bool BothConfirmed => ConfirmedA && ConfirmedB;
+
+        public void SetOffer(long peerUid, byte[] offer)
+        {
+            if (peerUid == PeerA) OfferA = offer;
+            else if (peerUid == PeerB) OfferB = offer;
+        }
+
+        public byte[] OfferOf(long peerUid) => peerUid == PeerA ? OfferA : OfferB;
 
         public void SetDepositEntry(long peerUid, string entryId)
         {

@@ -57,33 +57,44 @@ namespace GalviVik.Persistence
 
             if (File.Exists(path))
             {
-                ZPackage package = new ZPackage(File.ReadAllBytes(path));
-                int version = package.ReadInt();
-                // An unknown version leaves _loadedPath null, so Save never overwrites the file
-                // and every call reports not loaded.
-                if (version != FileVersion)
+                try
                 {
+                    ZPackage package = new ZPackage(File.ReadAllBytes(path));
+                    int version = package.ReadInt();
+                    // An unknown version leaves _loadedPath null, so Save never overwrites the file
+                    // and every call reports not loaded.
+                    if (version != FileVersion)
+                    {
+                        GalviVikPlugin.Log.LogError(
+                            $"[GalviVik] Depósito em formato desconhecido ({version}) em {path} - NÃO vou sobrescrever. Resolva manualmente.");
+                        _loadedPath = null;
+                        return false;
+                    }
+
+                    int entryCount = package.ReadInt();
+                    for (int i = 0; i < entryCount; i++)
+                    {
+                        Entries.Add(new Entry
+                        {
+                            Id = package.ReadString(),
+                            RecipientKey = package.ReadString(),
+                            Held = package.ReadBool(),
+                            Items = package.ReadByteArray()
+                        });
+                    }
+
+                    int knownCount = package.ReadInt();
+                    for (int i = 0; i < knownCount; i++)
+                        KnownDeposits.Add(package.ReadString());
+                }
+                catch (Exception e)
+                {
+                    // A file that can't be read in full is left as it is, like an unknown version.
                     GalviVikPlugin.Log.LogError(
-                        $"[GalviVik] Depósito em formato desconhecido ({version}) em {path} - NÃO vou sobrescrever. Resolva manualmente.");
+                        $"[GalviVik] Depósito ilegível em {path} ({e.Message}) - NÃO vou sobrescrever. Resolva manualmente.");
                     _loadedPath = null;
                     return false;
                 }
-
-                int entryCount = package.ReadInt();
-                for (int i = 0; i < entryCount; i++)
-                {
-                    Entries.Add(new Entry
-                    {
-                        Id = package.ReadString(),
-                        RecipientKey = package.ReadString(),
-                        Held = package.ReadBool(),
-                        Items = package.ReadByteArray()
-                    });
-                }
-
-                int knownCount = package.ReadInt();
-                for (int i = 0; i < knownCount; i++)
-                    KnownDeposits.Add(package.ReadString());
 
                 // Trades in progress cannot survive a restart, so held entries become deliverable
                 // to their recorded owner, which returns the items. The change is saved at once.

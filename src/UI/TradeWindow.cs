@@ -106,9 +106,18 @@ namespace GalviVik.UI
 
         internal static void OpenSession(string otherName)
         {
-            // Debug items go back to the player first; otherwise RemoveAll below would drop them.
-            if (_mode == Mode.Debug)
+            // Debug items, also those an earlier close could not return, go back to the player
+            // first; otherwise RemoveAll below would drop them.
+            if (_mode == Mode.Debug || (_myOffer != null && _myOffer.NrOfItems() > 0))
                 CloseDebug();
+
+            // What the inventory still cannot take cancels the trade instead; the cancel keeps it
+            // for /tradeclaim, as it keeps a returned offer.
+            if (_myOffer != null && _myOffer.NrOfItems() > 0)
+            {
+                TradeClient.RequestCancel();
+                return;
+            }
 
             if (!EnsureBuilt())
                 return;

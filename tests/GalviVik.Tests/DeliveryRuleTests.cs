@@ -150,8 +150,54 @@ namespace GalviVik.Tests
             _alice.WaitFor("[message] Items from an interrupted trade came back, but your inventory is full. Free up space and type /tradeclaim.");
         }
 
+        /// <summary>Bob asks Alice, she says yes, and the trade is cancelled at once to keep what she holds.</summary>
+        private void TradeIsCancelledKeeping(GameConsole bob, string message)
+        {
+            bob.Send("/trade Alice");
+            _alice.ScreenShows("[screen] popup");
+            _alice.Send("yes");
+            _alice.WaitFor("[message] " + message);
+            bob.WaitFor("[message] Alice cancelled the trade.");
+        }
+
         [Fact]
-        public void ReloadReturnsHeldEntriesToTheirOwnerAndLeavesAnUnknownVersionAlone()
+        public void ItemsKeptForAFullInventoryAreNotLostToANewTrade()
+        {
+            using GameHostProcess bob = GameHostProcess.Join(_alice.Port, "Bob", "5,0");
+            _alice.Send("/tradebot");
+            _alice.Send("click 1 0 0");
+            _alice.Send("click 2 0 0");
+            _alice.ScreenShows("\"Your offer (debug preview)\": 0,0 Wood x20");
+            _alice.Run(() =>
+            {
+                ItemDrop.ItemData gems = new ItemDrop.ItemData { m_stack = 32 - Player.m_localPlayer.GetInventory().NrOfItems() };
+                gems.m_shared.m_name = "Gem";
+                gems.m_shared.m_maxStackSize = 1;
+                Player.m_localPlayer.GetInventory().AddItem(gems);
+                WriteEscrow(0, "", "Ruby", 3);
+                return 0;
+            });
+            _alice.Send("press Close");
+
+            TradeIsCancelledKeeping(bob, "Items from an interrupted trade came back, but your inventory is full.");
+            string raw = _alice.Run(() => Player.m_localPlayer.m_customData["galvivik_escrow"]);
+            Inventory kept = new Inventory("kept", null, 16, 16);
+            ZPackage escrow = new ZPackage(raw);
+            Assert.Equal((0, ""), (escrow.ReadInt(), escrow.ReadString()));
+            kept.Load(escrow);
+            Assert.Equal("Ruby x3", string.Join(", ", kept.GetAllItems().Select(i => $"{i.m_shared.m_name} x{i.m_stack}")));
+            _alice.Run(() => Player.m_localPlayer.m_customData.Remove("galvivik_escrow"));
+
+            TradeIsCancelledKeeping(bob, "Inventory full: part of your offer is being kept for you.");
+            _alice.Run(() => { TakeAll("Gem"); TradeClient.Claim(); return 0; });
+            _alice.WaitFor("[message] 20 item(s) from an interrupted trade were returned to your inventory.");
+            _alice.Send("tab");
+            Assert.Contains("\"Inventory\": 0,0 Wood x20; 1,0 Coins x30; 2,0 Key x1\n", _alice.Screen());
+            _alice.Send("tab");
+        }
+
+        [Fact]
+        public void ReloadReturnsHeldEntriesToTheirOwnerAndLeavesAnUnknownOrCutFileAlone()
         {
             string root = Path.Combine(_alice.Data, "worlds");
             ZPackage held = new ZPackage();
@@ -165,23 +211,30 @@ namespace GalviVik.Tests
             File.WriteAllBytes(Path.Combine(root, "Restarted.galvivik.deposits"), held.GetArray());
             byte[] future = { 2, 0, 0, 0, 7, 7 };
             File.WriteAllBytes(Path.Combine(root, "Future.galvivik.deposits"), future);
+            byte[] cut = held.GetArray()[..^10];
+            File.WriteAllBytes(Path.Combine(root, "Cut.galvivik.deposits"), cut);
 
-            (int deliverable, string hold) = _alice.Run(() =>
+            (int deliverable, string hold, string cutHold) = _alice.Run(() =>
             {
                 World midgard = ZNet.World;
                 ZNet.World = new World("Restarted");
                 int count = DepositStore.Deliverable("owner").Count;
                 ZNet.World = new World("Future");
                 string id = DepositStore.Hold("future|owner", "owner", Items("Wood", 1));
+                ZNet.World = new World("Cut");
+                try { DepositStore.Deliverable("owner"); } catch (EndOfStreamException) { }
+                string cutId = DepositStore.Hold("cut|owner", "owner", Items("Wood", 1));
                 ZNet.World = midgard;
                 DepositStore.Deliverable("owner");
-                return (count, id);
+                return (count, id, cutId);
             });
-            Assert.Equal((1, null), (deliverable, hold));
+            Assert.Equal((1, null, null), (deliverable, hold, cutHold));
             Assert.Equal(future, File.ReadAllBytes(Path.Combine(root, "Future.galvivik.deposits")));
+            Assert.Equal(cut, File.ReadAllBytes(Path.Combine(root, "Cut.galvivik.deposits")));
             ZPackage saved = new ZPackage(File.ReadAllBytes(Path.Combine(root, "Restarted.galvivik.deposits")));
             Assert.Equal((1, 1, "entry", "owner", false), (saved.ReadInt(), saved.ReadInt(), saved.ReadString(), saved.ReadString(), saved.ReadBool()));
             _alice.WaitFor("Depósito em formato desconhecido (2)");
+            _alice.WaitFor("Depósito ilegível em");
         }
     }
 }

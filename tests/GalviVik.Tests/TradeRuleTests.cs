@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Reflection;
 using GalviVik.Network;
+using GalviVik.UI;
 using Xunit;
 using static GalviVik.Tests.GameHostProcess;
 
@@ -55,6 +56,27 @@ namespace GalviVik.Tests
             });
             bob.WaitFor("[message] You both confirmed - the exchange is underway and can no longer be cancelled.");
             _alice.WaitFor("Bob deu []");
+        }
+
+        [Fact]
+        public void DepositThatIsNotTheConfirmedOfferCancelsTheTrade()
+        {
+            using GameHostProcess bob = Join(_alice.Port, "Bob", "5,0", "--item", "Stone:10");
+            TradeWindowTests.OpenTrade(_alice, bob);
+            _alice.Send("click 1 0 0");
+            _alice.Send("click 2 0 0");
+            bob.Send("click 1 0 0");
+            bob.Send("click 2 0 0");
+            bob.ScreenShows("\"Alice's offer\": 0,0 Wood x20");
+            _alice.ScreenShows("\"Bob's offer\": 0,0 Stone x10");
+            // Alice takes her Wood back without telling the server, as a changed client could.
+            _alice.Run(() => { Player.m_localPlayer.GetInventory().MoveItemToThis(TradeWindow.MyOffer, TradeWindow.MyOffer.GetAllItems()[0]); return 0; });
+            _alice.Send("press Confirm");
+            bob.ScreenShows("Alice's offer - CONFIRMED");
+            bob.Send("press Confirm");
+            bob.WaitFor("[message] What Alice handed over isn't the confirmed offer - trade cancelled, everyone gets their items back.");
+            bob.Send("tab");
+            Assert.Contains("\"Inventory\": 0,0 Stone x10\n", bob.Screen());
         }
 
         [Fact]
