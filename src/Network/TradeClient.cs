@@ -122,8 +122,8 @@ namespace GalviVik.Network
             _depositing = false;
             _cancelRequested = false;
             TradeWindow.OpenSession(otherName);
-            // Not when the window cancelled the trade for debug items it could not return.
-            if (InSession && !_cancelRequested)
+            // Not when the window already cancelled the trade for debug items it could not return.
+            if (InSession)
                 ShowMessage(TradeText.Get("mt_trade_opened", otherName));
         }
 
