@@ -138,7 +138,7 @@ namespace GalviVik.Network
 
             // Escrow antes de qualquer coisa sair do inventário: se o cliente cair
             // entre os dois passos, o que sobrou lá vai estar presente no escrow.
-            WriteEscrow(TradeClient.EscrowState.Offering, ActiveSessionId, TradeWindow.MyOffer);
+            WriteEscrow(EscrowState.Offering, ActiveSessionId, TradeWindow.MyOffer);
 
             ZPackage pkg = new ZPackage();
             TradeWindow.MyOffer.Save(pkg);
@@ -210,7 +210,7 @@ namespace GalviVik.Network
 
             // Marcar como Deposited aqui, antes do RemoveAll e do envio, garante que
             // o escrow já reflete o depósito quando os itens saem da oferta.
-            WriteEscrow(TradeClient.EscrowState.Deposited, sessionId, offer);
+            WriteEscrow(EscrowState.Deposited, sessionId, offer);
             offer.RemoveAll();
             TradeRpc.SendDeposit(sessionId, depositPkg);
             TradeWindow.SetDepositing();
@@ -220,8 +220,8 @@ namespace GalviVik.Network
         {
             // The ack only clears the escrow if it still describes this session's deposit. A newer
             // Offering escrow or one from another session is left alone.
-            if (ReadEscrow(out TradeClient.EscrowState state, out string escrowSession, out _)
-                && state == TradeClient.EscrowState.Deposited
+            if (ReadEscrow(out EscrowState state, out string escrowSession, out _)
+                && state == EscrowState.Deposited
                 && escrowSession == sessionId)
             {
                 ClearEscrow();
@@ -288,7 +288,7 @@ namespace GalviVik.Network
             {
                 // An empty session id is used because this leftover belongs to no live session. On
                 // the next recovery it is restored locally as Offering.
-                WriteEscrow(TradeClient.EscrowState.Offering, "", offer);
+                WriteEscrow(EscrowState.Offering, "", offer);
                 offer.RemoveAll();
                 ShowMessage(TradeText.Get("mt_offer_kept"));
             }
@@ -402,12 +402,12 @@ namespace GalviVik.Network
 
         private static void RecoverEscrow()
         {
-            if (!ReadEscrow(out TradeClient.EscrowState state, out string sessionId, out Inventory items))
+            if (!ReadEscrow(out EscrowState state, out string sessionId, out Inventory items))
             {
                 return;
             }
 
-            if (state == TradeClient.EscrowState.Offering)
+            if (state == EscrowState.Offering)
             {
                 RestoreEscrowToInventory();
             }
@@ -420,14 +420,14 @@ namespace GalviVik.Network
 
         internal static void OnDepositStatus(string sessionId, bool received)
         {
-            if (!ReadEscrow(out TradeClient.EscrowState state, out string escrowSession, out _))
+            if (!ReadEscrow(out EscrowState state, out string escrowSession, out _))
             {
                 return;
             }
 
             // A status reply for another session, or an escrow that is no longer Deposited, is
             // ignored.
-            if (state != TradeClient.EscrowState.Deposited || escrowSession != sessionId)
+            if (state != EscrowState.Deposited || escrowSession != sessionId)
             {
                 return;
             }
@@ -447,7 +447,7 @@ namespace GalviVik.Network
             Player player = Player.m_localPlayer;
             // The escrow is read again here instead of being passed in, so both callers act on the
             // latest stored record.
-            if (player == null || !TradeClient.ReadEscrow(out TradeClient.EscrowState state, out _, out Inventory items))
+            if (player == null || !ReadEscrow(out EscrowState state, out _, out Inventory items))
             {
                 return;
             }
@@ -464,12 +464,12 @@ namespace GalviVik.Network
             {
                 // Mochila ainda cheia: o que cabe volta pro inventário e o resto
                 // fica guardado no escrow em vez de simplesmente sumir dali.
-                TradeClient.WriteEscrow(TradeClient.EscrowState.Offering, "", leftovers);
+                WriteEscrow(EscrowState.Offering, "", leftovers);
                 ShowMessage(TradeText.Get("mt_restore_full"));
             }
             else
             {
-                TradeClient.ClearEscrow();
+                ClearEscrow();
                 if (recovered > 0)
                 {
                     ShowMessage(TradeText.Get("mt_restored", recovered.ToString()));
@@ -486,7 +486,7 @@ namespace GalviVik.Network
             }
         }
 
-        private static void WriteEscrow(TradeClient.EscrowState state, string sessionId, Inventory items)
+        private static void WriteEscrow(EscrowState state, string sessionId, Inventory items)
         {
             Player player = Player.m_localPlayer;
             if (player == null)
@@ -500,19 +500,19 @@ namespace GalviVik.Network
             // the same layout.
             pkg.Write(sessionId ?? "");
             items.Save(pkg);
-            player.m_customData[TradeClient.EscrowKey] = pkg.GetBase64();
+            player.m_customData[EscrowKey] = pkg.GetBase64();
         }
 
-        private static bool ReadEscrow(out TradeClient.EscrowState state, out string sessionId, out Inventory items)
+        private static bool ReadEscrow(out EscrowState state, out string sessionId, out Inventory items)
         {
             // Defaults are set first so the out values are defined on every path that returns
             // false.
-            state = TradeClient.EscrowState.Offering;
+            state = EscrowState.Offering;
             sessionId = null;
             items = null;
 
             Player player = Player.m_localPlayer;
-            if (player == null || !player.m_customData.TryGetValue(TradeClient.EscrowKey, out string raw))
+            if (player == null || !player.m_customData.TryGetValue(EscrowKey, out string raw))
             {
                 return false;
             }
@@ -520,7 +520,7 @@ namespace GalviVik.Network
             try
             {
                 ZPackage pkg = new ZPackage(raw);
-                state = (TradeClient.EscrowState)pkg.ReadInt();
+                state = (EscrowState)pkg.ReadInt();
                 sessionId = pkg.ReadString();
                 items = new Inventory("escrow", null, 16, 16);
                 items.Load(pkg);
@@ -537,7 +537,7 @@ namespace GalviVik.Network
 
         private static void ClearEscrow()
         {
-            Player.m_localPlayer?.m_customData.Remove(TradeClient.EscrowKey);
+            Player.m_localPlayer?.m_customData.Remove(EscrowKey);
         }
 
         // Adiciona um clone: o item do escrow/pacote nunca vira o próprio item do
@@ -563,7 +563,7 @@ namespace GalviVik.Network
         {
             Player player = Player.m_localPlayer;
             if (player == null
-                || !player.m_customData.TryGetValue(TradeClient.AppliedKey, out string raw)
+                || !player.m_customData.TryGetValue(AppliedKey, out string raw)
                 || string.IsNullOrEmpty(raw))
             {
                 return new List<string>();
@@ -584,11 +584,11 @@ namespace GalviVik.Network
 
             // Skip keeps the tail of the list, so the most recently applied ids are the ones that
             // survive trimming.
-            List<string> trimmed = applied.Count > TradeClient.MaxAppliedIds
-                ? applied.Skip(applied.Count - TradeClient.MaxAppliedIds).ToList()
+            List<string> trimmed = applied.Count > MaxAppliedIds
+                ? applied.Skip(applied.Count - MaxAppliedIds).ToList()
                 : applied;
 
-            player.m_customData[TradeClient.AppliedKey] = string.Join(",", trimmed);
+            player.m_customData[AppliedKey] = string.Join(",", trimmed);
         }
 
         internal static void ShowMessage(string text)
