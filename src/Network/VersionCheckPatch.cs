@@ -19,10 +19,10 @@ namespace GalviVik.Network
         /// </summary>
         private const string RpcName = "GalviVik_Version";
         /// <summary>
-        /// Numeric value of ZNet.ConnectionError.ErrorVersion, sent through the "Error" RPC so the
+        /// Numeric value of ZNet.ConnectionStatus.ErrorVersion, sent through the "Error" RPC so the
         /// client shows the vanilla wrong-version message.
         /// </summary>
-        private const int ErrorVersion = 3; // ZNet.ConnectionError.ErrorVersion
+        private const int ErrorVersion = (int)ZNet.ConnectionStatus.ErrorVersion;
 
         private static readonly FieldInfo ConnectionStatusField =
             AccessTools.Field(typeof(ZNet), "m_connectionStatus");
@@ -43,9 +43,7 @@ namespace GalviVik.Network
             {
                 // Lado cliente: manda já, direto do OnNewConnection, mesma ideia do PeerInfo vanilla.
                 _serverVerified = false; 
-                // Version string must equal localVersion in OnVersionRpc on both sides; change the
-                // two together.
-                peer.m_rpc.Invoke(RpcName, "0.1.0");
+                peer.m_rpc.Invoke(RpcName, GalviVikPlugin.PluginVersion);
             }
         }
 
@@ -57,7 +55,7 @@ namespace GalviVik.Network
         /// </summary>
         private static void OnVersionRpc(ZRpc rpc, string remoteVersion)
         {
-            string localVersion = "0.1.0";
+            string localVersion = GalviVikPlugin.PluginVersion;
             bool match = remoteVersion == localVersion;
 
             if (ZNet.instance != null && ZNet.instance.IsServer())
