@@ -31,7 +31,7 @@ namespace GalviVik.Network
         /// null while a side has offered nothing.
         /// </summary>
         public byte[] OfferA, OfferB;
-        /// <summary>ID da entrada em PendingDeposits de cada lado, pra poder ser removida se a troca cancelar na hora da entrega.</summary>
+        /// <summary>ID da entrada em DepositStore de cada lado, pra poder ser removida se a troca cancelar na hora da entrega.</summary>
         public string DepositEntryA, DepositEntryB;
         /// <summary>Quando o depósito começou, pra expirar se um dos lados nunca confirmar o recebimento.</summary>
         public double DepositDeadline;
@@ -94,7 +94,7 @@ namespace GalviVik.Network
         public string DepositEntryOf(long peerUid) => peerUid == PeerA ? DepositEntryA : DepositEntryB;
 
         /// <summary>
-        /// A side counts as deposited once its PendingDeposits entry id is set, so a null entry id
+        /// A side counts as deposited once its DepositStore entry id is set, so a null entry id
         /// means still waiting.
         /// </summary>
         public bool BothDeposited => DepositEntryA != null && DepositEntryB != null;
