@@ -222,7 +222,7 @@ namespace GalviVik.Tests
                 ZNet.World = new World("Future");
                 string id = DepositStore.Hold("future|owner", "owner", Items("Wood", 1));
                 ZNet.World = new World("Cut");
-                try { DepositStore.Deliverable("owner"); } catch (EndOfStreamException) { }
+                DepositStore.Deliverable("owner");
                 string cutId = DepositStore.Hold("cut|owner", "owner", Items("Wood", 1));
                 ZNet.World = midgard;
                 DepositStore.Deliverable("owner");
